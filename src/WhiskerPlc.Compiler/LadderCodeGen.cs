@@ -12,6 +12,9 @@ public class LadderCodeGen
     
     // Map VAR names to FB instances
     private readonly Dictionary<string, FbInstance> _fbInstances = new();
+
+    // Names the program being scanned declares as FB instances
+    private HashSet<string> _declaredFbInstances = new();
     
     // Current generated code
     private ILCodeBlock _code = new ILCodeBlock();
@@ -83,6 +86,7 @@ public class LadderCodeGen
         _code = new ILCodeBlock { Name = ladder.Program };
         _currentProgram = ladder.Program;
         _labelCounter = 0;
+        _fbInstances.Clear();
         
         // Create FB instances for all VARs
         foreach (var varDecl in ladder.Decl)
@@ -760,6 +764,7 @@ public class LadderCodeGen
     
     private void CollectUndeclared(LadderFile ladder)
     {
+        _declaredFbInstances = ladder.Decl.Where(d => _symbols.FbTypes.ContainsKey(d.Type.Base)).Select(d => d.Name).ToHashSet();
         foreach (var network in ladder.Networks)
         {
             if (network.Rung != null)
@@ -782,7 +787,9 @@ public class LadderCodeGen
                     PreseedNode(child);
                 break;
             case ContactNode contact:
-                TouchVariable(contact.Var, DataType.Bool);
+                // A contact on an FB instance reads its Q output.
+                if (!_declaredFbInstances.Contains(contact.Var))
+                    TouchVariable(contact.Var, DataType.Bool);
                 break;
             case CoilNode coil:
                 TouchVariable(coil.Var, DataType.Bool);

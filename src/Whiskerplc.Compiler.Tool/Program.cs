@@ -93,7 +93,7 @@ internal class Program
 
             // Build symbol table
             Console.WriteLine("Building symbol table...");
-            var symbolBuilder = new SymbolTableBuilder();
+            var symbolBuilder = new SymbolTableBuilder { AllowUndeclared = project.ProjectFile.AllowUndeclared };
             symbolBuilder.Build(project);
 
             if (verbose)

@@ -21,6 +21,9 @@ public class ProjectFile
 
     [YamlMember(Alias = "cip_server")]
     public CipServerConfig? CipServer { get; set; }
+
+    [YamlMember(Alias = "allow_undeclared")]
+    public bool AllowUndeclared { get; set; }
 }
 
 public class CipServerConfig

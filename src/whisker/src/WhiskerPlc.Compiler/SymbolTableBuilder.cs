@@ -1074,7 +1074,7 @@ public class SymbolTableBuilder
                 Area = area,
                 Offset = offset,
                 BitOffset = bitOffset,
-                InitialValue = v.Init,
+                InitialValue = v.Init is JsonElement init ? init.ToString() : v.Init,
                 Scope = ladder.Program
             };
             
@@ -1133,7 +1133,7 @@ public class SymbolTableBuilder
     /// <param name="typeHint">
     /// The type the context implies; used for auto-allocation and recorded for undeclared names.
     /// </param>
-    public (Symbol? Symbol, int? BitOffset) ResolveVariable(string name, string? currentScope = null, DataType? typeHint = null, bool allowAutoAllocate = true)
+    public (Symbol? Symbol, int? BitOffset) ResolveVariable(string name, string? currentScope = null, DataType? typeHint = null, bool allowCreate = true)
     {
         // Direct lookup
         Symbol? symbol = GetSymbol(name, currentScope);
@@ -1207,11 +1207,12 @@ public class SymbolTableBuilder
         }
         else
         {
-            // Short form (%I, %Q)
+            // Short form (%I, %Q, %M)
             area = rest[0] switch
             {
                 'I' => MemoryArea.DI,
                 'Q' => MemoryArea.DQ,
+                'M' => MemoryArea.Mb,
                 _ => throw new ArgumentException($"Invalid AT address: {at}")
             };
             prefixLength = 1;
@@ -1298,7 +1299,7 @@ public class SymbolTableBuilder
     /// System-generated symbols (device health, cloud status, etc.) with their runtime
     /// address strings.
     /// </summary>
-    public IEnumerable<(string Name, string DataType, string Address)> SystemTags =>
+    public IEnumerable<(string Name, string Type, string Arena)> SystemTags =>
         _symbols.Values.Where(s => s.IsSystemGenerated)
             .Select(s => (s.Name, s.DataType.ToString(), FormatAddress(s)));
 
