@@ -848,14 +848,14 @@ public class LadderCodeGen
     /// </summary>
     private void EmitPyfbBase(FbNode fb, FbInstance instance)
     {
-        if (!_pyfbBases.TryGetValue(fb.Inst, out int base_))
+        if (!_pyfbBases.TryGetValue(instance.Name, out int base_))
         {
-            base_ = _symbols.AllocatePyfbBlock(fb.Inst);
-            _pyfbBases[fb.Inst] = base_;
+            base_ = _symbols.AllocatePyfbBlock(instance.Name);
+            _pyfbBases[instance.Name] = base_;
 
             // Record FUNC, the A1..A4 argument types and the OUT result type
             // while the pin wiring is known.
-            var info = new SymbolTableBuilder.PyfbInstanceInfo { Inst = fb.Inst, Base = base_ };
+            var info = new SymbolTableBuilder.PyfbInstanceInfo { Inst = instance.Name, Base = base_ };
             foreach (var pin in fb.Pins)
             {
                 switch (pin)
@@ -903,7 +903,7 @@ public class LadderCodeGen
     /// </summary>
     private void EmitDrumTables(FbNode fb, FbInstance instance)
     {
-        if (!_drumTables.TryGetValue(fb.Inst, out var tables))
+        if (!_drumTables.TryGetValue(instance.Name, out var tables))
         {
             var pat = fb.Tbl?.Pat ?? new List<int>();
             var ptime = fb.Tbl?.T ?? new List<int>();
@@ -916,8 +916,8 @@ public class LadderCodeGen
                 ptimeInfo[i] = i < ptime.Count ? Math.Max(0, ptime[i]) : 0;
             }
 
-            tables = _symbols.AllocateDrumTables(fb.Inst, patInfo, ptimeInfo);
-            _drumTables[fb.Inst] = tables;
+            tables = _symbols.AllocateDrumTables(instance.Name, patInfo, ptimeInfo);
+            _drumTables[instance.Name] = tables;
         }
 
         void StoreConst(string pinName, int value, string comment)

@@ -32,7 +32,7 @@ public class CliTests
               - { name: Running, type: BOOL, msc: 4 }
               - { name: Starts, type: DINT, class: VAR_RETAIN, init: 3 }
             """),
-        ("tasks.yaml", "format: tasks/1\ntasks:\n  - { name: Fast, type: Cyclic, period_ms: 10, programs: [Main] }\n"),
+        ("tasks.yaml", "format: tasks/1\ntasks:\n  - { name: Latch, type: Event, event: { arena: \"MB \", index: 0 }, programs: [Main] }\n  - { name: Fast, type: Cyclic, period_ms: 10, programs: [Main] }\n"),
         Lad("Main", Decl("T1", "TON"),
             Seq(Par(Contact("Start"), Contact("Running")), Coil("Running")),
             Seq(Contact("Running"), """{"t":"fb","block":"TON","inst":"T1","pins":[{"name":"IN","source":"_RLO"},{"name":"PT","const":{"time_ms":500}}]}"""),
@@ -54,6 +54,7 @@ public class CliTests
             ["ILBC", "PLPI", "TASK", "FBMP", "RETN", "INIT", "SYMT", "IOMP"],
             OutputFiles.Take(8).Select(f => Magic(build, f)));
 
+        Assert.Equal(4, File.ReadAllBytes(Path.Combine(build, "tasks.tbl"))[24]);   // event trigger arena: MB
         var ilbc = File.ReadAllBytes(Path.Combine(build, "app.ilbc"));
         Assert.Equal(ilbc.Length - 32, BitConverter.ToInt32(ilbc, 8));   // code_size
         using var meta = JsonDocument.Parse(File.ReadAllText(Path.Combine(build, "app.meta.json")));

@@ -198,7 +198,7 @@ public class OutputWriter
         }
     }
 
-    private static uint MapArenaName(string arenaName) => arenaName?.ToUpperInvariant() switch
+    private static uint MapArenaName(string arenaName) => arenaName?.Trim().ToUpperInvariant() switch
     {
         "DI" => 0, "DQ" => 1, "AI" => 2, "AQ" => 3,
         "MB" => 4, "MW" => 5, "MR" => 6, "FB" => 7, "HW" => 0xFF,
@@ -372,9 +372,10 @@ public class OutputWriter
         foreach (var s in picked.Where(s => s.Area == MemoryArea.Md))
         {
             if (s.InitialValue == null) continue;
-            int o = s.Offset * 4;                  // MD offsets are in 32-bit elements
+            int o = s.Offset * 4;                  // MD offsets are in 32-bit elements; REAL/LREAL there are float32
             if (o + 4 <= mdSize)
-                Array.Copy(BitConverter.GetBytes(Convert.ToInt32(s.InitialValue)), 0, md, o, 4);
+                Array.Copy(s.BaseType is BaseDataType.REAL or BaseDataType.LREAL
+                    ? BitConverter.GetBytes(Convert.ToSingle(s.InitialValue)) : BitConverter.GetBytes(Convert.ToInt32(s.InitialValue)), 0, md, o, 4);
         }
         var mf = new byte[mfSize];
         foreach (var s in picked.Where(s => s.Area == MemoryArea.Mf || s.Area == MemoryArea.Mr))
@@ -386,7 +387,7 @@ public class OutputWriter
             {
                 case BaseDataType.INT: case BaseDataType.DINT: case BaseDataType.TIME:
                     Array.Copy(BitConverter.GetBytes(Convert.ToInt32(s.InitialValue)), 0, mf, o, 4); break;
-                case BaseDataType.REAL:
+                case BaseDataType.REAL: case BaseDataType.LREAL:
                     Array.Copy(BitConverter.GetBytes(Convert.ToSingle(s.InitialValue)), 0, mf, o, 4); break;
                 case BaseDataType.BOOL:
                     Array.Copy(BitConverter.GetBytes(Convert.ToBoolean(s.InitialValue) ? 1 : 0), 0, mf, o, 4); break;
@@ -490,7 +491,7 @@ public class OutputWriter
         bw.Write((ushort)0);                                // flags
         bw.Write((ushort)devices.Count);                    // device_count
         bw.Write((ushort)mappings.Count);                   // mapping_count
-        bw.Write((ushort)100);                              // device_entry_size
+        bw.Write((ushort)24);                               // device_entry_size
         bw.Write((ushort)0);                                // reserved
 
         // Device entries

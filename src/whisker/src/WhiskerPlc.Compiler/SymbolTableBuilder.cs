@@ -46,23 +46,27 @@ public class SymbolTableBuilder
     private readonly HashSet<int> _usedMd = [];
     private readonly HashSet<int> _usedMf = [];
 
-    /// <summary>Record an explicitly addressed slot so auto-allocation skips it.</summary>
+    /// <summary>Record an explicitly addressed slot so auto-allocation skips it and the arena size covers it.</summary>
     private void MarkUsed(MemoryArea area, int offset, int bitOffset)
     {
         switch (area)
         {
             case MemoryArea.Mb:
                 _usedMb.Add(offset * 8 + bitOffset);
+                _mbMaxBit = Math.Max(_mbMaxBit, offset * 8 + bitOffset);
                 break;
             case MemoryArea.Mw:
                 _usedMw.Add(offset);
+                _mwMaxSlot = Math.Max(_mwMaxSlot, offset);
                 break;
             case MemoryArea.Md:
                 _usedMd.Add(offset);
+                _mdMaxSlot = Math.Max(_mdMaxSlot, offset);
                 break;
             case MemoryArea.Mf:
             case MemoryArea.Mr:
                 _usedMf.Add(offset);
+                _mfMaxSlot = Math.Max(_mfMaxSlot, offset);
                 break;
         }
     }
@@ -922,9 +926,8 @@ public class SymbolTableBuilder
         if (prev.PollMs != 0) return false;
         if (prev.DataType == 0 && prev.BitOffset != next.BitOffset) return false;
 
-        // 32-bit types (int32, uint32, real) span two registers per count
-        int registersPerCount = prev.DataType is 3 or 4 or 5 ? 2 : 1;
-        if (next.MbAddress != prev.MbAddress + prev.MbCount * registersPerCount) return false;
+        // MbCount counts registers (two for each 32-bit int32, uint32 or real)
+        if (next.MbAddress != prev.MbAddress + prev.MbCount) return false;
         if (next.ArenaOffset != prev.ArenaOffset + prev.MbCount) return false;
 
         // Bit tables (coils/discretes) allow larger requests than register tables
@@ -1319,7 +1322,7 @@ public class SymbolTableBuilder
     public const int PyfbBlockWords = 12;
 
     /// <summary>
-    /// PYFB instances for the codegen pass. Keyed by instance name; the emitter
+    /// PYFB instances for the codegen pass. Keyed by program-qualified instance name; the emitter
     /// adds FuncId/Base after AllocatePyfbBlock. ArgTypes are "REAL"/"DINT"/"NONE".
     /// </summary>
     public List<PyfbInstanceInfo> PyfbInstances { get; } = [];
