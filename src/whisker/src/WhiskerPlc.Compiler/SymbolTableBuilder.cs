@@ -989,14 +989,6 @@ public class SymbolTableBuilder
                 (area, offset, bitOffset) = ParseAtAddress(sym.EffectiveAddress);
                 // MF and MR share the same arena; unify to MF for internal use.
                 if (area == MemoryArea.Mr) area = MemoryArea.Mf;
-                if (area == MemoryArea.Mw && offset > _mwMaxSlot) _mwMaxSlot = offset;
-                if (area == MemoryArea.Md && offset > _mdMaxSlot) _mdMaxSlot = offset;
-                if (area == MemoryArea.Mf && offset > _mfMaxSlot) _mfMaxSlot = offset;
-                if (area == MemoryArea.Mb)
-                {
-                    int bitPos = offset * 8 + bitOffset;
-                    if (bitPos > _mbMaxBit) _mbMaxBit = bitPos;
-                }
                 MarkUsed(area, offset, bitOffset);
             }
             else
