@@ -69,7 +69,7 @@ public class LadderCodeGen
 
     // Track DRUM instances and their allocated tables in %MD:
     // pattern table base, time table base and step count.
-    private readonly Dictionary<string, (int PatternInfo, int TimeInfo, int N)> _drumTables = new();
+    private readonly Dictionary<string, (int PatBase, int StepBase, int N)> _drumTables = new();
 
     // Program names defined anywhere in this build. CALL targets must name a
     // known program. Empty when generating code without a project; then CALLs
@@ -610,9 +610,9 @@ public class LadderCodeGen
         {
             // Stateless compute blocks skip their output writes when EN is
             // off, so the destination variables keep their previous values.
-            bool isStatelessForIf = IsStatelessComputeFb(fb.Block);
+            bool isStateless = IsStatelessComputeFb(fb.Block);
             string? endLabel = null;
-            if (isStatelessForIf)
+            if (isStateless)
             {
                 _code.AddWithComment(OpCode.FB_LD_IN, $"Check {fb.Inst}.EN", instance.InstanceIndex, 0);
                 endLabel = NewLabel($"skip_out_{fb.Inst}");
@@ -801,7 +801,7 @@ public class LadderCodeGen
             case FbNode fb:
                 // Resolve every wired variable with the declared type of its
                 // pin: source pins from the type's inputs, sink pins from its outputs.
-                if (!_symbols.FbTypes.TryGetValue(fb.Block, out var fbTypeScan))
+                if (!_symbols.FbTypes.TryGetValue(fb.Block, out var fbType))
                     break;
 
                 foreach (var pin in fb.Pins)
@@ -819,7 +819,7 @@ public class LadderCodeGen
                     {
                         continue;
                     }
-                    var candidates = isOutput ? fbTypeScan.OutputVars : fbTypeScan.InputVars;
+                    var candidates = isOutput ? fbType.OutputVars : fbType.InputVars;
                     var info = candidates.FirstOrDefault(v =>
                         string.Equals(v.Name, pin.Name, StringComparison.OrdinalIgnoreCase));
                     if (info != null)
@@ -848,14 +848,14 @@ public class LadderCodeGen
     /// </summary>
     private void EmitPyfbBase(FbNode fb, FbInstance instance)
     {
-        if (!_pyfbBases.TryGetValue(instance.Name, out int base_))
+        if (!_pyfbBases.TryGetValue(instance.Name, out int baseSlot))
         {
-            base_ = _symbols.AllocatePyfbBlock(instance.Name);
-            _pyfbBases[instance.Name] = base_;
+            baseSlot = _symbols.AllocatePyfbBlock(instance.Name);
+            _pyfbBases[instance.Name] = baseSlot;
 
             // Record FUNC, the A1..A4 argument types and the OUT result type
             // while the pin wiring is known.
-            var info = new SymbolTableBuilder.PyfbInstanceInfo { Inst = instance.Name, Base = base_ };
+            var info = new SymbolTableBuilder.PyfbInstanceInfo { Inst = instance.Name, Base = baseSlot };
             foreach (var pin in fb.Pins)
             {
                 switch (pin)
@@ -892,8 +892,8 @@ public class LadderCodeGen
         }
 
         var baseVar = instance.Type.InputVars.First(v => v.Name == "BASE");
-        EmitConstant(new NumberConstValue(base_), baseVar.DataType);
-        _code.AddWithComment(OpCode.FB_ST_IN, $"{fb.Inst}.BASE = %MD{base_}", instance.InstanceIndex, baseVar.Offset);
+        EmitConstant(new NumberConstValue(baseSlot), baseVar.DataType);
+        _code.AddWithComment(OpCode.FB_ST_IN, $"{fb.Inst}.BASE = %MD{baseSlot}", instance.InstanceIndex, baseVar.Offset);
     }
 
     /// <summary>
@@ -908,15 +908,15 @@ public class LadderCodeGen
             var pat = fb.Tbl?.Pat ?? new List<int>();
             var ptime = fb.Tbl?.T ?? new List<int>();
             int count = Math.Min(Math.Max(pat.Count, ptime.Count), 64);
-            var patInfo = new int[count];
-            var ptimeInfo = new int[count];
+            var patterns = new int[count];
+            var times = new int[count];
             for (int i = 0; i < count; i++)
             {
-                patInfo[i] = i < pat.Count ? pat[i] : 0;
-                ptimeInfo[i] = i < ptime.Count ? Math.Max(0, ptime[i]) : 0;
+                patterns[i] = i < pat.Count ? pat[i] : 0;
+                times[i] = i < ptime.Count ? Math.Max(0, ptime[i]) : 0;
             }
 
-            tables = _symbols.AllocateDrumTables(instance.Name, patInfo, ptimeInfo);
+            tables = _symbols.AllocateDrumTables(instance.Name, patterns, times);
             _drumTables[instance.Name] = tables;
         }
 
@@ -927,8 +927,8 @@ public class LadderCodeGen
             _code.AddWithComment(OpCode.FB_ST_IN, $"{fb.Inst}.{pinName} = {comment}", instance.InstanceIndex, pinVar.Offset);
         }
 
-        StoreConst("TBL", tables.PatternInfo, $"%MD{tables.PatternInfo}");
-        StoreConst("TTBL", tables.TimeInfo, $"%MD{tables.TimeInfo}");
+        StoreConst("TBL", tables.PatBase, $"%MD{tables.PatBase}");
+        StoreConst("TTBL", tables.StepBase, $"%MD{tables.StepBase}");
         StoreConst("N", tables.N, $"{tables.N} steps");
     }
 

@@ -749,17 +749,17 @@ public class SymbolTableBuilder
             return;
         }
 
-        byte cip, rt;
+        byte valueKind, dataType;
         switch (local.Area)
         {
             case MemoryArea.DI: case MemoryArea.DQ: case MemoryArea.Mb:
-                cip = 0; rt = 0; break;
+                valueKind = 0; dataType = 0; break;
             case MemoryArea.AI: case MemoryArea.AQ: case MemoryArea.Mw:
-                cip = 2; rt = 1; break;
+                valueKind = 2; dataType = 1; break;
             case MemoryArea.Md:
-                cip = 3; rt = 2; break;
+                valueKind = 3; dataType = 2; break;
             case MemoryArea.Mf: case MemoryArea.Mr:
-                cip = 4; rt = 3; break;
+                valueKind = 4; dataType = 3; break;
             default:
                 Console.WriteLine($"  [W-EIP-2] '{def.Name}': area {local.Area} cannot hold a PLC tag");
                 return;
@@ -776,8 +776,8 @@ public class SymbolTableBuilder
             DeviceName = _ioDevices[deviceIdx].Name,
             DeviceIndex = deviceIdx,
             IsOutput = false,
-            MbTable = cip,          // EIP value kind code
-            DataType = rt,
+            MbTable = valueKind,    // EIP value kind code
+            DataType = dataType,
             MbAddress = sidx,       // index into EipStrings
             MbCount = 1,
             Arena = local.Area,
@@ -821,18 +821,18 @@ public class SymbolTableBuilder
             return;
         }
 
-        byte peerCip, peerRt;
+        byte peerAreaCode, peerDataType;
         switch (peerArea)
         {
-            case MemoryArea.DI: peerCip = 0; peerRt = 0; break;
-            case MemoryArea.DQ: peerCip = 1; peerRt = 0; break;
-            case MemoryArea.AI: peerCip = 2; peerRt = 1; break;
-            case MemoryArea.AQ: peerCip = 3; peerRt = 1; break;
-            case MemoryArea.Mb: peerCip = 4; peerRt = 0; break;
-            case MemoryArea.Md: peerCip = 5; peerRt = 2; break;
+            case MemoryArea.DI: peerAreaCode = 0; peerDataType = 0; break;
+            case MemoryArea.DQ: peerAreaCode = 1; peerDataType = 0; break;
+            case MemoryArea.AI: peerAreaCode = 2; peerDataType = 1; break;
+            case MemoryArea.AQ: peerAreaCode = 3; peerDataType = 1; break;
+            case MemoryArea.Mb: peerAreaCode = 4; peerDataType = 0; break;
+            case MemoryArea.Md: peerAreaCode = 5; peerDataType = 2; break;
             case MemoryArea.Mf: case MemoryArea.Mr:
-                peerCip = 6; peerRt = 3; break;
-            case MemoryArea.Mw: peerCip = 7; peerRt = 1; break;
+                peerAreaCode = 6; peerDataType = 3; break;
+            case MemoryArea.Mw: peerAreaCode = 7; peerDataType = 1; break;
             default:
                 Console.WriteLine($"  [W-PEER-4] '{def.Name}': peer area {peerArea} cannot be read");
                 return;
@@ -851,8 +851,8 @@ public class SymbolTableBuilder
             DeviceName = _ioDevices[deviceIdx].Name,
             DeviceIndex = deviceIdx,
             IsOutput = false,
-            MbTable = peerCip,          // peer area code
-            DataType = peerRt,
+            MbTable = peerAreaCode,          // peer area code
+            DataType = peerDataType,
             MbAddress = (ushort)peerIndex,
             MbCount = 1,
             Arena = local.Area,
@@ -1016,7 +1016,7 @@ public class SymbolTableBuilder
             };
             _symbols[sym.Name] = symbol;
             
-            // Global atcpsd: peer or EtherNet/IP READ into this global.
+            // Global atcp: peer or EtherNet/IP READ into this global.
             if (!string.IsNullOrEmpty(sym.ArenaTcpDevice))
             {
                 IoDevice? gdev = _ioDevices.FirstOrDefault(d =>

@@ -572,15 +572,15 @@ public class OutputWriter
             var strings = new List<string>(symbols.EipStrings);
             foreach (var dev in devices)
             {
-                ushort pid = 0xFFFF;
+                ushort pathId = 0xFFFF;
                 if (dev.IsEthernetIp && !string.IsNullOrWhiteSpace(dev.CipPath))
                 {
-                    string ep = dev.CipPath.Trim();
-                    int idx = strings.IndexOf(ep);
-                    if (idx < 0) { idx = strings.Count; strings.Add(ep); }
-                    pid = (ushort)idx;
+                    string path = dev.CipPath.Trim();
+                    int idx = strings.IndexOf(path);
+                    if (idx < 0) { idx = strings.Count; strings.Add(path); }
+                    pathId = (ushort)idx;
                 }
-                bw.Write(pid);     // cip_path_id
+                bw.Write(pathId);  // cip_path_id
                 bw.Write((ushort)0); // reserved
             }
             bw.Write((ushort)strings.Count);
