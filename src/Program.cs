@@ -162,8 +162,7 @@ internal class Program
                 if (verbose)
                     Console.WriteLine($"  Compiling: {program.Program.Program}");
 
-                var ilBlock = codeGen.Generate(program.Program);
-                ilBlocks.Add(ilBlock);
+                ilBlocks.Add(codeGen.Generate(program.Program));
             }
 
             if (verbose)

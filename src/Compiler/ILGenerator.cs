@@ -58,8 +58,7 @@ public class ILCodeBlock
 
     public void AddJump(OpCode opCode, string targetLabel, string? comment = null)
     {
-        var instr = new ILInstruction(opCode) { JumpTarget = targetLabel, Comment = comment };
-        Instructions.Add(instr);
+        Instructions.Add(new ILInstruction(opCode) { JumpTarget = targetLabel, Comment = comment });
     }
 
     public void AddLabelTarget(string label)

@@ -409,7 +409,7 @@ public class LadderCodeGen
     /// </summary>
     private bool IsFloatOperand(string operand)
     {
-        if (TryParseNumericLiteral(operand, out var num))
+        if (TryParseNumericLiteral(operand, out _))
             return operand.Contains('.') || operand.Contains('e') || operand.Contains('E');
         var sym = _symbols.ResolveVariable(operand, _currentProgram, allowCreate: false).Symbol;
         return sym != null && IsFloatEncoded(sym);

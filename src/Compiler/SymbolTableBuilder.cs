@@ -813,7 +813,7 @@ public class SymbolTableBuilder
         int peerOffset, peerBitOffset;
         try
         {
-            (peerArea, peerOffset, peerBitOffset) = SymbolTableBuilder.ParseAtAddress(def.ArenaTcpSourceAddress);
+            (peerArea, peerOffset, peerBitOffset) = ParseAtAddress(def.ArenaTcpSourceAddress);
         }
         catch (Exception)
         {
@@ -1264,16 +1264,16 @@ public class SymbolTableBuilder
     public int AqSize => _aqOffset;
 
     /// <summary>%MB bytes — max(highest explicit bit + 1, allocated) so AT addresses aren't clobbered</summary>
-    public int MbSize => (System.Math.Max(_mbMaxBit + 1, _mbOffset) + 7) / 8;
+    public int MbSize => (Math.Max(_mbMaxBit + 1, _mbOffset) + 7) / 8;
 
     /// <summary>%MW bytes.</summary>
-    public int MwSize => System.Math.Max(_mwMaxSlot >= 0 ? _mwMaxSlot + 1 : 0, _mwOffset) * 2;
+    public int MwSize => Math.Max(_mwMaxSlot >= 0 ? _mwMaxSlot + 1 : 0, _mwOffset) * 2;
 
     /// <summary>%MD bytes.</summary>
-    public int MdSize => System.Math.Max(_mdMaxSlot >= 0 ? _mdMaxSlot + 1 : 0, _mdOffset) * 4;
+    public int MdSize => Math.Max(_mdMaxSlot >= 0 ? _mdMaxSlot + 1 : 0, _mdOffset) * 4;
 
     /// <summary>%MF (mixed-float arena) bytes.</summary>
-    public int MfSize => System.Math.Max(_mfMaxSlot >= 0 ? _mfMaxSlot + 1 : 0, _mfOffset) * 4;
+    public int MfSize => Math.Max(_mfMaxSlot >= 0 ? _mfMaxSlot + 1 : 0, _mfOffset) * 4;
 
     /// <summary>%MR arena bytes; aliases the merged %MF arena.</summary>
     public int MrSize => MfSize;
@@ -1487,19 +1487,19 @@ public class SymbolTableBuilder
     /// </summary>
     public List<string> FindAddressCollisions()
     {
-        Dictionary<string, System.Collections.Generic.SortedSet<string>> occupied = new(StringComparer.Ordinal);
+        Dictionary<string, SortedSet<string>> occupied = new(StringComparer.Ordinal);
         foreach (KeyValuePair<string, Symbol> kv in Symbols)
         {
             Symbol s = kv.Value;
             if (s.Area != MemoryArea.Mb && s.Area != MemoryArea.Mw && s.Area != MemoryArea.Md
                 && s.Area != MemoryArea.Mf && s.Area != MemoryArea.Mr) continue;
             string key = $"{s.Area}:{s.Offset}.{s.BitOffset}";
-            if (!occupied.TryGetValue(key, out System.Collections.Generic.SortedSet<string>? names))
-                occupied[key] = names = new System.Collections.Generic.SortedSet<string>(StringComparer.Ordinal);
+            if (!occupied.TryGetValue(key, out SortedSet<string>? names))
+                occupied[key] = names = new SortedSet<string>(StringComparer.Ordinal);
             names.Add(string.IsNullOrEmpty(s.QualifiedName) ? kv.Key : s.QualifiedName);
         }
         List<string> collisions = new();
-        foreach (KeyValuePair<string, System.Collections.Generic.SortedSet<string>> kv in occupied)
+        foreach (KeyValuePair<string, SortedSet<string>> kv in occupied)
             if (kv.Value.Count > 1)
                 collisions.Add("  " + kv.Key + " <- " + string.Join(", ", kv.Value));
         collisions.Sort(StringComparer.Ordinal);

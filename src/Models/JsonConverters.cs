@@ -134,8 +134,7 @@ public class ConstValueConverter : JsonConverter<ConstValue>
 {
     public override ConstValue? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
-        var tokenType = reader.TokenType;
-        switch (tokenType)
+        switch (reader.TokenType)
         {
             case JsonTokenType.True:
                 return new BoolConstValue(true);

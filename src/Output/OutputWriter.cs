@@ -1,4 +1,3 @@
-#pragma warning disable CS8632  // src/tests are project-open (nullable context opt-in)
 using System.Text;
 using WhiskerPlc.Compiler;
 using WhiskerPlc.Loader;
@@ -172,7 +171,7 @@ public class OutputWriter
                 bw.Write(MapArenaName(task.Event.Arena));  // Arena code (DI=0, DQ=1, etc.)
                 bw.Write((uint)task.Event.Edge);          // Edge
                 bw.Write((ushort)task.Event.Index);       // Index within arena
-                bw.Write((byte)(task.FirstRun != false ? 1 : 0));
+                bw.Write((byte)(task.FirstRun ? 1 : 0));
                 bw.Write((byte)0);                      // trigger_mode
                 bw.Write((ushort)task.Event.DebounceMs); // debounce_ms
             }
@@ -328,12 +327,12 @@ public class OutputWriter
 
     private static byte AreaCode(MemoryArea area) => area switch
     {
-        MemoryArea.Mb => (byte)0,
-        MemoryArea.Mw => (byte)1,
-        MemoryArea.Md => (byte)2,
-        MemoryArea.Mf => (byte)3,
-        MemoryArea.Mr => (byte)3,
-        _ => (byte)255
+        MemoryArea.Mb => 0,
+        MemoryArea.Mw => 1,
+        MemoryArea.Md => 2,
+        MemoryArea.Mf => 3,
+        MemoryArea.Mr => 3,
+        _ => 255
     };
 
     /// <summary>
@@ -346,8 +345,7 @@ public class OutputWriter
         using var fs = File.Create(path);
         using var bw = new BinaryWriter(fs);
 
-        var picklist = selected.ToList();
-        var picked = picklist.Select(s => (QualifiedName: s.QualifiedName, Area: s.Area, Offset: s.Offset,
+        var picked = selected.Select(s => (QualifiedName: s.QualifiedName, Area: s.Area, Offset: s.Offset,
             BitOffset: s.BitOffset, TotalSize: s.DataType.TotalSize, BaseType: s.DataType.BaseType,
             InitialValue: s.InitialValue)).ToList();
 
@@ -667,10 +665,10 @@ public class OutputWriter
                 && CipTypeFor(sym).type != null)
             .ToList();
 
-        var usedNames = new System.Collections.Generic.HashSet<string>(
+        var usedNames = new HashSet<string>(
             published.Where(s => s.CipName == null).Select(s => s.Name).Where(IsLogixName),
             StringComparer.OrdinalIgnoreCase);
-        var cipTags = new System.Collections.Generic.List<Dictionary<string, object>>();
+        var cipTags = new List<Dictionary<string, object>>();
 
         foreach (var sym in published)
         {
